@@ -322,6 +322,8 @@ public class Lic {
     public static void NotifyUpd(string msg) {
         try {
             if (Tray == null || msg == null || msg.Length == 0) return;
+            // 后台线程（Upd.CheckOnce）调用时转到界面线程弹出气泡
+            if (MainWin != null && MainWin.InvokeRequired) { MainWin.BeginInvoke(new MethodInvoker(delegate { NotifyUpd(msg); })); return; }
             Tray.BalloonTipTitle = "盘眼更新";
             Tray.BalloonTipText = msg;
             Tray.ShowBalloonTip(3000);
