@@ -84,13 +84,16 @@ public class InfoBox : Form {
         int y; int left = 10, top = 8, wMax = Width - 20;
         using (Font fT = new Font("微软雅黑", 9.5f, FontStyle.Bold))
         using (SolidBrush bT = new SolidBrush(Color.FromArgb(40, 44, 52)))
+        using (SolidBrush bR = new SolidBrush(Color.FromArgb(210, 40, 40)))
+        using (Font fC = new Font("微软雅黑", 8.5f))
+        using (SolidBrush bC = new SolidBrush(Color.FromArgb(120, 128, 140)))
         {
             g.DrawString("犀利插件", fT, bT, left, top);
             float x = left + g.MeasureString("犀利插件", fT).Width + 10;
-            g.DrawString(z.name, fT, new SolidBrush(Color.FromArgb(210, 40, 40)), x, top);
+            g.DrawString(z.name, fT, bR, x, top);
             x += g.MeasureString(z.name, fT).Width + 8;
-            g.DrawString(z.code, new Font("微软雅黑", 8.5f), new SolidBrush(Color.FromArgb(120, 128, 140)), x, top + 1);
-            g.DrawString("涨停", fT, new SolidBrush(Color.FromArgb(210, 40, 40)), left + wMax - 70, top);
+            g.DrawString(z.code, fC, bC, x, top + 1);
+            g.DrawString("涨停", fT, bR, left + wMax - 70, top);
         }
         y = top + 24;
         using (SolidBrush bl = new SolidBrush(Color.FromArgb(220, 226, 234)))
@@ -127,7 +130,8 @@ public class InfoBox : Form {
                 g.DrawString(amt, fRow, bVal, left + 78, y);
                 g.DrawString(z.zdp.ToString("0.00") + "%", fRow, bVal, left + 150, y);
                 if (z.tag != "")
-                    g.DrawString(z.tag, fRow, new SolidBrush(Color.FromArgb(160, 60, 160)), left + 215, y);
+                    using (SolidBrush bTag = new SolidBrush(Color.FromArgb(160, 60, 160)))
+                        g.DrawString(z.tag, fRow, bTag, left + 215, y);
             }
         }
         y += 24;
@@ -200,7 +204,8 @@ public class InfoBox : Form {
     int DrawKV(Graphics g, string key, string val, int left, int y, int wMax, Color c) {
         using (Font fLab = new Font("微软雅黑", 8f), fVal = new Font("微软雅黑", 8f))
         {
-            g.DrawString(key, fLab, new SolidBrush(Color.FromArgb(90, 96, 108)), left, y);
+            using (SolidBrush bK = new SolidBrush(Color.FromArgb(90, 96, 108)))
+                g.DrawString(key, fLab, bK, left, y);
             float kw = g.MeasureString(key, fLab).Width;
             using (SolidBrush b = new SolidBrush(c))
             {
@@ -264,9 +269,10 @@ public class KChart {
         double pct = dd.preClose > 0 ? (last - dd.preClose) / dd.preClose * 100 : 0;
         using (SolidBrush b = new SolidBrush(Color.FromArgb(232, 236, 244)))
         using (SolidBrush cpx = new SolidBrush(UpDn(last - dd.preClose)))
+        using (SolidBrush bC = new SolidBrush(Color.FromArgb(140, 146, 158)))
         {
             g.DrawString(name, fT, b, bx + 10, by + 6);
-            g.DrawString(code, fS, new SolidBrush(Color.FromArgb(140, 146, 158)), bx + 12 + g.MeasureString(name, fT).Width, by + 9);
+            g.DrawString(code, fS, bC, bx + 12 + g.MeasureString(name, fT).Width, by + 9);
             string shead = last.ToString("0.00") + "   " + (pct >= 0 ? "+" : "") + pct.ToString("0.00") + "%";
             g.DrawString(shead, fT, cpx, bx + w - 12 - g.MeasureString(shead, fT).Width, by + 6);
         }

@@ -25,6 +25,8 @@ public class Lic {
     private static extern IntPtr GlobalLock(IntPtr hMem);
     [DllImport("kernel32.dll", SetLastError=true)]
     private static extern bool GlobalUnlock(IntPtr hMem);
+    [DllImport("kernel32.dll", SetLastError=true)]
+    private static extern IntPtr GlobalFree(IntPtr hMem);
     [DllImport("user32.dll", SetLastError=true)]
     private static extern bool OpenClipboard(IntPtr hWndNewOwner);
     [DllImport("user32.dll", SetLastError=true)]
@@ -232,14 +234,15 @@ public class Lic {
             IntPtr h = GlobalAlloc(0x0042, (UIntPtr)((ulong)((s.Length + 1) * 2)));
             if (h == IntPtr.Zero) return false;
             IntPtr p = GlobalLock(h);
-            if (p == IntPtr.Zero) return false;
+            if (p == IntPtr.Zero) { GlobalFree(h); return false; }
             byte[] data = Encoding.Unicode.GetBytes(s + "\0");
             Marshal.Copy(data, 0, p, data.Length);
             GlobalUnlock(h);
-            if (!OpenClipboard(IntPtr.Zero)) return false;
+            if (!OpenClipboard(IntPtr.Zero)) { GlobalFree(h); return false; }
             EmptyClipboard();
             bool ok = (SetClipboardData(13, h) != IntPtr.Zero);
             CloseClipboard();
+            if (!ok) GlobalFree(h);
             return ok;
         } catch { return false; }
     }

@@ -103,8 +103,8 @@ public class Upd {
     }
 
     public static void CheckOnce() {
+        if (Downloading) return;
         try {
-            if (Downloading) return;
             if (HasPending()) return;
             string v = HttpText(Lic.ServerUrl + "/api/version", 8000);
             string remote = Pull(v, "ver");
