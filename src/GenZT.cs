@@ -418,8 +418,8 @@ public class KChart {
         double span = rangePos;
         using (Pen pGrid = new Pen(Color.FromArgb(46, 50, 58)))
         using (SolidBrush bTxt = new SolidBrush(Color.FromArgb(130, 136, 148)))
-        using (SolidBrush bUp = new SolidBrush(Color.FromArgb(235, 80, 80)))
-        using (SolidBrush bDn = new SolidBrush(Color.FromArgb(70, 190, 120))) {
+        using (SolidBrush bUp = new SolidBrush(ColUp))
+        using (SolidBrush bDn = new SolidBrush(ColDn)) {
             for (int i = 0; i <= 4; i++) {
                 int gy = py + ph * i / 4;
                 g.DrawLine(pGrid, px, gy, px + pw, gy);
