@@ -99,15 +99,12 @@ public class InfoBox : Form {
         using (SolidBrush bl = new SolidBrush(Color.FromArgb(220, 226, 234)))
             g.FillRectangle(bl, 0, y - 3, Width, 1);
 
-        using (Font fLab = new Font("微软雅黑", 8f), fVal = new Font("微软雅黑", 8f))
-        {
-            string industryPath = z.hybk.Replace("、", ">");   // 分级 A>B>C
-            y = DrawKV(g, "行业：", industryPath, left, y, wMax, Color.FromArgb(220, 90, 30));
-            // Concept text falls back in order: text passed by the host, then the stock's own
-            // concept, then the industry path.
-            string conceptLine = concepts != "" ? concepts : (z.concept != "" ? z.concept : z.hybk);
-            y = DrawKV(g, "概念：", conceptLine, left, y, wMax, Color.FromArgb(40, 110, 210));
-        }
+        string industryPath = z.hybk.Replace("、", ">");   // 分级 A>B>C
+        y = DrawKV(g, "行业：", industryPath, left, y, wMax, Color.FromArgb(220, 90, 30));
+        // Concept text falls back in order: text passed by the host, then the stock's own
+        // concept, then the industry path.
+        string conceptLine = concepts != "" ? concepts : (z.concept != "" ? z.concept : z.hybk);
+        y = DrawKV(g, "概念：", conceptLine, left, y, wMax, Color.FromArgb(40, 110, 210));
         y += 4;
 
         using (Font fRow = new Font("微软雅黑", 9f))
@@ -147,8 +144,7 @@ public class InfoBox : Form {
         txt = txt.Trim();   // 去除首尾空白
         using (Font fDesc2 = new Font("微软雅黑", 8.5f))
         using (SolidBrush b2 = new SolidBrush(Color.FromArgb(60, 66, 78))) {
-            float wText = (wMax - 10);
-            List<string> tLines = WrapText(txt, fDesc2, g, wText);
+            List<string> tLines = WrapText(txt, fDesc2, g, wMax - 10);
             int lineH = (int)Math.Ceiling(fDesc2.GetHeight(g)) + 1;
             float ty = y + 2;
             for (int iLine = 0; iLine < tLines.Count; iLine++) {
@@ -284,7 +280,7 @@ public class KChart {
         // The intraday chart keeps the left label margin on the right side too (mW = w − 2·46), so
         // the percentage labels fit there.
         int pyM = pyT + dH + 18, mH = h - pyM - 14, mW = w - lblR - lblR;
-        if (showMinute) { px = bx + lblR; DrawMinute(g, px, pyM, mW, mH, dd); }
+        if (showMinute) DrawMinute(g, px, pyM, mW, mH, dd);
         using (SolidBrush bgD = new SolidBrush(Color.FromArgb(120, 126, 138))) {
             if (dd.bars.Count > 0) {
                 string d0 = dd.bars[0].d, d1 = dd.bars[dd.bars.Count - 1].d;
@@ -413,9 +409,8 @@ public class KChart {
         // The axis is symmetric around the previous close and spans ±10% of it. If any price
         // strays more than 2% beyond that band (for example, preClose 10.00 with a price 1.03
         // away), the span doubles to ±20%.
-        double rangePos = dd.preClose * 0.1;   // 默认 ±10%，超出则放宽到 ±20%
-        if (maxDev > rangePos * 1.02) rangePos = dd.preClose * 0.2;
-        double span = rangePos;
+        double span = dd.preClose * 0.1;   // 默认 ±10%，超出则放宽到 ±20%
+        if (maxDev > span * 1.02) span = dd.preClose * 0.2;
         using (Pen pGrid = new Pen(Color.FromArgb(46, 50, 58)))
         using (SolidBrush bTxt = new SolidBrush(Color.FromArgb(130, 136, 148)))
         using (SolidBrush bUp = new SolidBrush(ColUp))
