@@ -142,13 +142,13 @@ public class InfoBox : Form {
         txt = txt.Replace("\r", "");
         while (txt.Contains("\n\n\n")) txt = txt.Replace("\n\n\n", "\n\n");
         txt = txt.Trim();   // 去除首尾空白
-        using (Font fDesc2 = new Font("微软雅黑", 8.5f))
-        using (SolidBrush b2 = new SolidBrush(Color.FromArgb(60, 66, 78))) {
-            List<string> tLines = WrapText(txt, fDesc2, g, wMax - 10);
-            int lineH = (int)Math.Ceiling(fDesc2.GetHeight(g)) + 1;
+        using (Font fDesc = new Font("微软雅黑", 8.5f))
+        using (SolidBrush bDesc = new SolidBrush(Color.FromArgb(60, 66, 78))) {
+            List<string> tLines = WrapText(txt, fDesc, g, wMax - 10);
+            int lineH = (int)Math.Ceiling(fDesc.GetHeight(g)) + 1;
             float ty = y + 2;
             for (int iLine = 0; iLine < tLines.Count; iLine++) {
-                g.DrawString(tLines[iLine], fDesc2, b2, left, ty);
+                g.DrawString(tLines[iLine], fDesc, bDesc, left, ty);
                 ty += lineH;
             }
             // contentBottom is only known after a paint, so ScrollBy uses the value from the
@@ -162,11 +162,11 @@ public class InfoBox : Form {
         if (maxSc > 0) {
             // The thumb length is proportional to the visible share of content, with a 28 px
             // minimum so it stays grabbable.
-            int trx = 4, tbarY = Height - 8; int thumbH = Math.Max(28, (int)(tbarY * (1.0 * Height / contentBottom)));
+            int trackY = 4, trackH = Height - 8; int thumbH = Math.Max(28, (int)(trackH * (1.0 * Height / contentBottom)));
             // The thumb position runs linearly from the track top at scrollY 0 to the track end at
             // maxScroll.
-            int thumbY = trx + (int)((tbarY - thumbH) * (1.0 * scrollY / maxSc));
-            using (SolidBrush trk = new SolidBrush(Color.FromArgb(206, 211, 220))) g.FillRectangle(trk, Width - 10, trx, 7, tbarY);
+            int thumbY = trackY + (int)((trackH - thumbH) * (1.0 * scrollY / maxSc));
+            using (SolidBrush trk = new SolidBrush(Color.FromArgb(206, 211, 220))) g.FillRectangle(trk, Width - 10, trackY, 7, trackH);
             using (SolidBrush thm = new SolidBrush(Color.FromArgb(150, 156, 168))) g.FillRectangle(thm, Width - 10, thumbY, 7, thumbH);
         }
     }
@@ -327,9 +327,9 @@ public class KChart {
         int hlIdx = -1;
         if (hlDate != null && hlDate.Length > 0) {
             // The search runs from the newest bar, so the latest match wins when dates repeat.
-            for (int hi2 = n - 1; hi2 >= 0; hi2--) {
-                string d = dd.bars[hi2].d;
-                if (d != null && d.Length >= 10 && d.Substring(0, 10) == hlDate) { hlIdx = hi2; break; }
+            for (int i = n - 1; i >= 0; i--) {
+                string d = dd.bars[i].d;
+                if (d != null && d.Length >= 10 && d.Substring(0, 10) == hlDate) { hlIdx = i; break; }
             }
             if (hlIdx >= 0) {
                 float hlCent = px + slot * hlIdx + slot / 2f;
@@ -364,13 +364,13 @@ public class KChart {
             double yO = py + (hi - b.o) / span * ph, yC = py + (hi - b.c) / span * ph;
             // A close equal to the open counts as up. Up bodies are filled, while down bodies are
             // filled with the background and read as hollow.
-            Color up = b.c >= b.o ? ColUp : ColDn;
-            using (Pen pWick = new Pen(up, 1f)) g.DrawLine(pWick, cx, (float)yH, cx, (float)yL);
+            Color col = b.c >= b.o ? ColUp : ColDn;
+            using (Pen pWick = new Pen(col, 1f)) g.DrawLine(pWick, cx, (float)yH, cx, (float)yL);
             float yb = (float)Math.Min(yO, yC), hb = (float)Math.Abs(yC - yO);
             // Doji bodies are kept at a minimum of 1 px so they still show.
             if (hb < 1) hb = 1;
-            using (SolidBrush fill = new SolidBrush(b.c >= b.o ? up : Color.FromArgb(24, 26, 30)))
-            using (Pen pBody = new Pen(up, 1f))
+            using (SolidBrush fill = new SolidBrush(b.c >= b.o ? col : Color.FromArgb(24, 26, 30)))
+            using (Pen pBody = new Pen(col, 1f))
             { g.FillRectangle(fill, cx - bodyW / 2, yb, bodyW, hb); g.DrawRectangle(pBody, cx - bodyW / 2, yb, bodyW, hb); }
             if (i == hlIdx) {
                 using (Pen pHl = new Pen(Color.FromArgb(255, 214, 108), 1.4f))
